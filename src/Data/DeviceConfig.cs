@@ -220,7 +220,7 @@ namespace MGConfig.Data
                     Gate[i].TxDelay = BitConverter.ToUInt16(data, offset).ToString();
                     offset += 2;
 
-                    // Each gate block is 11 data bytes plus 40 reserved.
+                    // Each gate block is 12 data bytes plus 40 reserved.
                     offset += 40;
                 }
             }
@@ -282,8 +282,8 @@ namespace MGConfig.Data
                 return null;
             }
 
-            // Trims to the used length: 64+32+6+1+12+40 = 155, plus two gates of 51 bytes, gives
-            // 257 bytes.
+            // Trims to the used length: 64+32+6+1+12+40 = 155, plus two gates of 52 bytes, gives
+            // 259 bytes.
             return buffer.Take(offset).ToArray();
         }
     }
