@@ -36,7 +36,6 @@ namespace MGConfig.Stubs
         public MemoryStream Firmware = new MemoryStream();
         public int Resets;
 
-        int firmwareChunks;
         UdpClient udp;
         readonly Stopwatch life = Stopwatch.StartNew();
 
@@ -233,13 +232,13 @@ namespace MGConfig.Stubs
         /// </summary>
         byte StoreChunk(ushort index, byte[] data)
         {
-            if (index != firmwareChunks && index != firmwareChunks - 1)
+            long chunks = (Firmware.Length + 511) / 512;
+            if (index != chunks && index != chunks - 1)
                 return 1;
 
             Firmware.SetLength(index * 512);
             Firmware.Position = index * 512;
             Firmware.Write(data, 0, data.Length);
-            firmwareChunks = index + 1;
             return 0;
         }
 
