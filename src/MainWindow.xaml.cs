@@ -378,7 +378,7 @@ namespace MGConfig
 
             try
             {
-                var fs = System.IO.File.Open(dialog.FileName, System.IO.FileMode.Open);
+                var fs = System.IO.File.Open(dialog.FileName, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
                 var reader = new System.IO.BinaryReader(fs);
 
                 // The cast to int limits the image to what fits in a byte array.
@@ -466,6 +466,7 @@ namespace MGConfig
         }
 
         bool start_status_scan = false;
+        int status_scan_id = 0;
 
         private void TabControl_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
@@ -490,11 +491,12 @@ namespace MGConfig
         async void StartStatusScan()
         {
             Comm.IComm comm = null;
-            // The flag is shared, so if the tab is re-selected while a poll is still pending, a
-            // second loop can start alongside the first.
+            // Each start takes a new scan id, so a loop still pending when the tab is re-selected
+            // ends and only the newest one polls.
+            int scan_id = ++status_scan_id;
             start_status_scan = true;
 
-            while (start_status_scan)
+            while (start_status_scan && scan_id == status_scan_id)
             {
                 if (SelectedDevice == null)
                 {

@@ -47,8 +47,8 @@ namespace MGConfig.Data
                     {
                         foreach (GateConfig g in _parent.Gate)
                         {
-                            // Compares the text, so "502" and "0502" are not seen as duplicates.
-                            if (g != this && g.TcpPort == TcpPort)
+                            // Compares the numbers, so "502" and "0502" are seen as duplicates.
+                            if (g != this && ushort.TryParse(g.TcpPort, out ushort other) && other == ushort.Parse(TcpPort))
                                 result = "Duplicate port number";
                         }
                     }
