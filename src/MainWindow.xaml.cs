@@ -3,6 +3,7 @@ using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
@@ -235,8 +236,7 @@ namespace MGConfig
 
             if (SearchType == InterfaceType.Serial)
             {
-                var serial_comm = new Comm.SerialInterface();
-                comm = serial_comm;
+                comm = new Comm.SerialInterface();
                 comm.TargetAddress = SelectedSerialPort;
             }
             else if (SearchType == InterfaceType.IP)
@@ -249,8 +249,7 @@ namespace MGConfig
                     Console.WriteLine("error : invalid ip address");
                     return;
                 }
-                var udp_comm = new Comm.UdpInterface();
-                comm = udp_comm;
+                comm = new Comm.UdpInterface();
                 comm.TargetAddress = SearchIpAddress;
                 // A direct IP search binds to any local address; only the broadcast search binds
                 // to the chosen NIC.
@@ -258,8 +257,7 @@ namespace MGConfig
             }
             else if (SearchType == InterfaceType.BroadCast)
             {
-                var udp_comm = new Comm.UdpInterface();
-                comm = udp_comm;
+                comm = new Comm.UdpInterface();
                 // The limited broadcast address reaches only the segment of the bound NIC, which
                 // is why broadcast mode needs SelectedBindingIp.
                 comm.TargetAddress = IPAddress.Broadcast.ToString();
@@ -311,21 +309,18 @@ namespace MGConfig
 
             if (SearchType == InterfaceType.Serial)
             {
-                var serial_comm = new Comm.SerialInterface();
-                comm = serial_comm;
+                comm = new Comm.SerialInterface();
                 comm.TargetAddress = SelectedDevice.SearchActualAddress;
             }
             else if (SearchType == InterfaceType.IP)
             {
-                var udp_comm = new Comm.UdpInterface();
-                comm = udp_comm;
+                comm = new Comm.UdpInterface();
                 comm.TargetAddress = SelectedDevice.SearchActualAddress;
                 comm.BindingIpAddress = IPAddress.Any.ToString();
             }
             else if (SearchType == InterfaceType.BroadCast)
             {
-                var udp_comm = new Comm.UdpInterface();
-                comm = udp_comm;
+                comm = new Comm.UdpInterface();
                 comm.TargetAddress = SelectedDevice.SearchActualAddress;
                 comm.BindingIpAddress = SelectedBindingIp;
             }
@@ -395,8 +390,8 @@ namespace MGConfig
 
             // Take and Skip do not throw on short input, so a file under 64 bytes yields a short
             // header and an empty body, and the length check below catches it.
-            byte[] header_bytes = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Take(file_data, 64));
-            byte[] fw_data = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Skip(file_data, 64));
+            byte[] header_bytes = file_data.Take(64).ToArray();
+            byte[] fw_data = file_data.Skip(64).ToArray();
 
             if (header_bytes.Length < 64)
             {
@@ -418,21 +413,18 @@ namespace MGConfig
 
             if (SearchType == InterfaceType.Serial)
             {
-                var serial_comm = new Comm.SerialInterface();
-                comm = serial_comm;
+                comm = new Comm.SerialInterface();
                 comm.TargetAddress = SelectedDevice.SearchActualAddress;
             }
             else if (SearchType == InterfaceType.IP)
             {
-                var udp_comm = new Comm.UdpInterface();
-                comm = udp_comm;
+                comm = new Comm.UdpInterface();
                 comm.TargetAddress = SelectedDevice.SearchActualAddress;
                 comm.BindingIpAddress = IPAddress.Any.ToString();
             }
             else if (SearchType == InterfaceType.BroadCast)
             {
-                var udp_comm = new Comm.UdpInterface();
-                comm = udp_comm;
+                comm = new Comm.UdpInterface();
                 comm.TargetAddress = SelectedDevice.SearchActualAddress;
                 comm.BindingIpAddress = SelectedBindingIp;
             }
@@ -506,21 +498,18 @@ namespace MGConfig
                 {
                     if (SearchType == InterfaceType.Serial)
                     {
-                        var serial_comm = new Comm.SerialInterface();
-                        comm = serial_comm;
+                        comm = new Comm.SerialInterface();
                         comm.TargetAddress = SelectedDevice.SearchActualAddress;
                     }
                     else if (SearchType == InterfaceType.IP)
                     {
-                        var udp_comm = new Comm.UdpInterface();
-                        comm = udp_comm;
+                        comm = new Comm.UdpInterface();
                         comm.TargetAddress = SelectedDevice.SearchActualAddress;
                         comm.BindingIpAddress = IPAddress.Any.ToString();
                     }
                     else if (SearchType == InterfaceType.BroadCast)
                     {
-                        var udp_comm = new Comm.UdpInterface();
-                        comm = udp_comm;
+                        comm = new Comm.UdpInterface();
                         comm.TargetAddress = SelectedDevice.SearchActualAddress;
                         comm.BindingIpAddress = SelectedBindingIp;
                     }
