@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using System.Text;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Linq;
@@ -147,8 +146,6 @@ namespace MGConfig.Data
         /// </summary>
         public bool Parse(byte[] data, int offset)
         {
-            Encoding encoding = Encoding.GetEncoding("euc-kr");
-
             try
             {
                 byte model = data[offset++];

@@ -68,7 +68,7 @@ namespace MGConfig.Data
                 // Uptime in seconds; 90061 shows as "1.01:01:01".
                 life_time = TimeSpan.FromSeconds(life).ToString();
                 gate_number = data[offset++];
-                mac_address = String.Join(":", data.ToArray().Skip(offset).Take(6).Select(v => v.ToString("X02")));
+                mac_address = String.Join(":", data.Skip(offset).Take(6).Select(v => v.ToString("X02")));
                 offset += 6;
                 dhcp_enable = data[offset++] != 0;
 
