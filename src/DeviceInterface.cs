@@ -351,7 +351,7 @@ namespace MGConfig
         /// Frame layout: STX1, STX2, 16-bit little-endian payload length, payload, 8-bit sum of
         /// payload bytes, ETX. With a 2048-byte frame buffer, count must stay at or below 2042.
         /// </summary>
-        private async Task SendPacket(IComm Comm, byte[] data, int count)
+        private async Task SendPacket(IComm comm, byte[] data, int count)
         {
             byte[] tx_data = new byte[2048];
             int index = 0;
@@ -372,7 +372,7 @@ namespace MGConfig
             tx_data[index++] = ETX;
 
 
-            await Comm.WriteAsync(tx_data, index);
+            await comm.WriteAsync(tx_data, index);
         }
 
         /// <summary>
@@ -381,7 +381,7 @@ namespace MGConfig
         /// returns, so a blocking read can stretch the wait. Bytes after the frame's ETX in the
         /// same read are dropped.
         /// </summary>
-        private async Task<int> WaitPacket(IComm Comm, byte[] data)
+        private async Task<int> WaitPacket(IComm comm, byte[] data)
         {
             byte[] temp = new byte[1024];
             int step = 0;
@@ -396,7 +396,7 @@ namespace MGConfig
             {
                 byte recv_byte;
 
-                int len = await Comm.ReadAsync(temp, temp.Length);
+                int len = await comm.ReadAsync(temp, temp.Length);
 
                 if (len == 0 || sw.ElapsedMilliseconds >= 1000)
                     break;
